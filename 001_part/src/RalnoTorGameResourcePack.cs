@@ -175,7 +175,7 @@ internal static class RalnoTorGameResourcePack
         return Uri.UnescapeDataString(baseUri.MakeRelativeUri(fileUri).ToString()).Replace('/', Path.DirectorySeparatorChar);
     }
 
-    private static string SafeSegment(string text)
+    internal static string SafeSegment(string text)
     {
         // Falls back to "game" on null or empty text.
         if (string.IsNullOrEmpty(text)) return "game";

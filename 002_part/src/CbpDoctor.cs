@@ -32,7 +32,7 @@ internal static class CbpDoctor
 		var diagnostics = new List<CbpDiagnostic>();
 		try
 		{
-			RalnoTorCbpCompiler.Compile(source ?? "", CbVmExecutionProfile.Default(), null);
+			RalnoTorVmCompiler.CompilePackage(source ?? "", CbVmExecutionProfile.Default(), null);
 		}
 		catch (CbVmCompileException compileError)
 		{

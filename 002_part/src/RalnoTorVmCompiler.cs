@@ -592,7 +592,7 @@ internal static class RalnoTorVmCompiler
             case CbNodeKind.Library: return "library";
             case CbNodeKind.Function: return "function";
             case CbNodeKind.Parameter: return "parameter";
-            case CbNodeKind.Variable: return "variable";
+            case CbNodeKind.VariableDeclaration: return "variable";
             case CbNodeKind.ExpressionStatement: return "expression";
             case CbNodeKind.If: return "if";
             case CbNodeKind.While: return "while";
@@ -603,14 +603,14 @@ internal static class RalnoTorVmCompiler
             case CbNodeKind.TryCatch: return "try_catch";
             case CbNodeKind.Save: return "save";
             case CbNodeKind.Literal: return "literal";
-            case CbNodeKind.Reference: return "reference";
-            case CbNodeKind.ArrayLiteral: return "array";
+            case CbNodeKind.Variable: return "reference";
+            case CbNodeKind.Array: return "array";
             case CbNodeKind.Index: return "index";
             case CbNodeKind.Call: return "call";
             case CbNodeKind.Unary: return "unary";
             case CbNodeKind.Binary: return "binary";
             case CbNodeKind.Assign: return "assign";
-            case CbNodeKind.Conditional: return "ternary";
+            case CbNodeKind.Ternary: return "ternary";
             // Unknown kinds still print as node_ followed by their number, so a listing never
             // fails on a kind this switch does not name.
             default: return "node_" + kind.ToString(CultureInfo.InvariantCulture);
@@ -1028,7 +1028,7 @@ internal static class RalnoTorVmCompiler
 
         private CbNode ParseVariableDeclaration(bool semicolon)
         {
-            CbNode node = Node(CbNodeKind.Variable);
+            CbNode node = Node(CbNodeKind.VariableDeclaration);
             node.Extra = Advance().Text;
             node.Text = ExpectKind("identifier", "Expected variable name.").Text;
             if (Match("=")) node.Children.Add(ParseExpression());
@@ -1077,7 +1077,7 @@ internal static class RalnoTorVmCompiler
         {
             CbNode condition = ParseLogicalOr();
             if (!Match("?")) return condition;
-            CbNode node = Node(CbNodeKind.Conditional);
+            CbNode node = Node(CbNodeKind.Ternary);
             node.Children.Add(condition);
             // Both branches parse a full expression, so assignments are allowed inside a ternary
             // and "a ? b : c ? d : e" nests to the right.
@@ -1144,7 +1144,7 @@ internal static class RalnoTorVmCompiler
                     // Only a plain name can be called. Calls on indexes or on other calls are
                     // rejected, which is why a call node keeps the function name as text rather
                     // than a child.
-                    if (expression.Kind != CbNodeKind.Reference) throw Error(Peek(), "Only named functions can be called.");
+                    if (expression.Kind != CbNodeKind.Variable) throw Error(Peek(), "Only named functions can be called.");
                     CbNode call = Node(CbNodeKind.Call);
                     call.Line = expression.Line;
                     call.Text = expression.Text;
@@ -1193,7 +1193,7 @@ internal static class RalnoTorVmCompiler
             {
                 if (token.Text == "true" || token.Text == "false") return Literal("bool", token.Text);
                 if (token.Text == "null") return Literal("null", "");
-                CbNode reference = Node(CbNodeKind.Reference);
+                CbNode reference = Node(CbNodeKind.Variable);
                 reference.Line = token.Line;
                 reference.Text = token.Text;
                 return reference;
@@ -1206,7 +1206,7 @@ internal static class RalnoTorVmCompiler
             }
             if (token.Text == "[")
             {
-                CbNode literal = Node(CbNodeKind.ArrayLiteral);
+                CbNode literal = Node(CbNodeKind.Array);
                 if (!Check("]"))
                 {
                     do

@@ -49,7 +49,7 @@ private sealed partial class CbVm {
             case CbNodeKind.Unary: return EvaluateUnary(node, scope);
             case CbNodeKind.Binary: return EvaluateBinary(node, scope);
             case CbNodeKind.Assign: return EvaluateAssign(node, scope);
-            case CbNodeKind.Conditional: return Truthy(Evaluate(node.Children[0], scope)) ? Evaluate(node.Children[1], scope) : Evaluate(node.Children[2], scope);
+            case CbNodeKind.Ternary: return Truthy(Evaluate(node.Children[0], scope)) ? Evaluate(node.Children[1], scope) : Evaluate(node.Children[2], scope);
             default: throw new CbVmRuntimeException("Unsupported expression node " + node.Kind.ToString(CultureInfo.InvariantCulture) + ".");
         }
     }
@@ -233,17 +233,19 @@ private sealed partial class CbVm {
     }
     /// <summary>
     /// Returns the slot cached on the node while its Generation still equals the one recorded at
-    /// caching time; otherwise looks the name up again and re-caches. This relies on a slot's
+    /// caching time and the lookup starts from the same scope, so a recursive call never reads its
+    /// caller's slot; otherwise looks the name up again and re-caches. This relies on a slot's
     /// Generation changing whenever the slot is released and reused, so a stale cache falls back to
     /// scope.Find.
     /// </summary>
     private static CbSlot FindSlot(CbScope scope, CbNode node) {
         CbSlot cached = node.CachedSlot as CbSlot;
-        if (cached != null && cached.Generation == node.CachedSlotGeneration) return cached;
+        if (cached != null && cached.Generation == node.CachedSlotGeneration && node.CachedSlotScope == scope) return cached;
         CbSlot slot = scope.Find(node.Text);
         if (slot != null) {
             node.CachedSlot = slot;
             node.CachedSlotGeneration = slot.Generation;
+            node.CachedSlotScope = scope;
         }
         return slot;
     }

@@ -29,7 +29,7 @@ internal static partial class RalnoTorVmRuntime {
         }
 
         private FastFpsAction FastFpsCall(byte opcode, FastIntegerExpression[] args, string text) {
-            return new FastFpsCallAction { Ui = ui, Opcode = opcode, Args = args, Text = text };
+            return new FastFpsCallAction { Ui = ui, Opcode = opcode, Args = args, Text = text, Uncapped = profile.Uncapped };
         }
 
         private bool TryBuildFastFpsArguments(CbNode node, CbScope scope, int count, out FastIntegerExpression[] args) {
@@ -60,6 +60,9 @@ internal static partial class RalnoTorVmRuntime {
             // in 32 bits is skipped and keeps FastInt32Enabled as it was.
             foreach (CbSlot slot in slots) {
                 BigInteger value = AsInteger(slot.Value);
+                // The slot gets its own CbValue, so the in-place writes below never change a
+                // literal's cached value that the slot was holding.
+                slot.Value = CbValue.FromInteger(value);
                 if (value < int.MinValue || value > int.MaxValue) continue;
                 int min = int.MinValue, max = int.MaxValue;
                 BigInteger[] range;
@@ -209,7 +212,7 @@ internal static partial class RalnoTorVmRuntime {
 
         private bool TryBuildFastUInt64Assignment(CbNode node, CbScope scope, Dictionary<CbSlot, FastUInt64Slot> slots, out FastUInt64Assignment assignment) {
             assignment = null;
-            if (node.Kind != CbNodeKind.Assign || node.Children.Count != 2 || node.Children[0].Kind != CbNodeKind.VariableRef) return false;
+            if (node.Kind != CbNodeKind.Assign || node.Children.Count != 2 || node.Children[0].Kind != CbNodeKind.Variable) return false;
             FastUInt64Slot target;
             if (!TryGetFastUInt64Slot(FindSlot(scope, node.Children[0]), slots, out target)) return false;
             FastUInt64Expression value;
@@ -246,7 +249,7 @@ internal static partial class RalnoTorVmRuntime {
                 expression = new FastUInt64Expression { Kind = 1, Literal = (ulong)value.Integer };
                 return true;
             }
-            if (node.Kind == CbNodeKind.VariableRef) {
+            if (node.Kind == CbNodeKind.Variable) {
                 FastUInt64Slot value;
                 if (!TryGetFastUInt64Slot(FindSlot(scope, node), slots, out value)) return false;
                 expression = new FastUInt64Expression { Kind = 2, Slot = value };
@@ -336,7 +339,7 @@ internal static partial class RalnoTorVmRuntime {
 
         private bool TryBuildFastAssignment(CbNode node, CbScope scope, out FastIntegerAssignment assignment) {
             assignment = null;
-            if (node.Kind != CbNodeKind.Assign || node.Children.Count != 2 || node.Children[0].Kind != CbNodeKind.VariableRef) return false;
+            if (node.Kind != CbNodeKind.Assign || node.Children.Count != 2 || node.Children[0].Kind != CbNodeKind.Variable) return false;
             CbSlot target = FindSlot(scope, node.Children[0]);
             if (target == null || target.Value == null || target.Value.Kind != CbValueKind.Integer) return false;
             FastIntegerExpression value;
@@ -371,7 +374,7 @@ internal static partial class RalnoTorVmRuntime {
                 expression = new FastIntegerExpression { Kind = 1, Literal = value.Integer, HasInt32Literal = hasInt32Literal, Int32Literal = hasInt32Literal ? (int)value.Integer : 0 };
                 return true;
             }
-            if (node.Kind == CbNodeKind.VariableRef) {
+            if (node.Kind == CbNodeKind.Variable) {
                 CbSlot slot = FindSlot(scope, node);
                 // Only slots whose value is an integer at build time are accepted. The type is not
                 // re-checked on every read.
@@ -391,7 +394,7 @@ internal static partial class RalnoTorVmRuntime {
                 expression = new FastIntegerExpression { Kind = 4, Operation = node.Text, OperationCode = FastArithmeticCode(node.Text), Left = left, Right = right };
                 return true;
             }
-            if (node.Kind == CbNodeKind.Conditional) {
+            if (node.Kind == CbNodeKind.Ternary) {
                 FastIntegerCondition condition;
                 FastIntegerExpression left, right;
                 if (!TryBuildFastCondition(node.Children[0], scope, out condition) || !TryBuildFastIntegerExpression(node.Children[1], scope, out left) || !TryBuildFastIntegerExpression(node.Children[2], scope, out right)) return false;
@@ -511,7 +514,7 @@ internal static partial class RalnoTorVmRuntime {
             // needed, and 1 means a scope is needed. Only direct VariableDecl children count.
             if (block.CachedScopeRequirement >= 0) return block.CachedScopeRequirement != 0;
             for (int i = 0; i < block.Children.Count; i++) {
-                if (block.Children[i].Kind == CbNodeKind.VariableDecl) {
+                if (block.Children[i].Kind == CbNodeKind.VariableDeclaration) {
                     block.CachedScopeRequirement = 1;
                     return true;
                 }
