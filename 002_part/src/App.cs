@@ -99,7 +99,7 @@ internal static class App
             else return Usage();
         }
         string input = args[args.Length - 2];
-        string output = args[args.Length - 1];
+        string output = Path.GetFullPath(args[args.Length - 1]);
         string source = File.ReadAllText(input);
         string sourceDirectory = Path.GetDirectoryName(Path.GetFullPath(input));
         try
@@ -117,7 +117,7 @@ internal static class App
             return 10;
         }
         if (msi) Console.WriteLine(RalnoTorCompileOutput.TryWriteMsi(output));
-        Console.WriteLine(Path.GetFullPath(output));
+        Console.WriteLine(output);
         return 0;
     }
 
