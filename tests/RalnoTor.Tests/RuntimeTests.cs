@@ -47,8 +47,8 @@ public class RuntimeTests
     [Fact]
     public void FrameLoopDoesNotChangeTheValueOfALiteral()
     {
-        var source = "init_window(32, 32, \"t\")\nvar x = 0\nfor (i32 f = 0; f < 3; f++) { x += 5; swap_buffers() }\nvar y = 0\nprintln(x + \" \" + y)\n";
-        Assert.Equal("15 0\n", Cli.Execute(source, "", new CbVmExecutionProfile { Flags = CbVmProfileFlags.Fps }));
+        var source = "init_window(32, 32, \"t\")\nfn run() { var x = 0\nfor (i32 f = 0; f < 3; f++) { x += 5; swap_buffers() }\nreturn x }\nprintln(run())\nprintln(run())\n";
+        Assert.Equal("15\n15\n", Cli.Execute(source, "", new CbVmExecutionProfile { Flags = CbVmProfileFlags.Fps }));
     }
 
     [Fact]
