@@ -388,8 +388,8 @@ internal static partial class RalnoTorVmRuntime {
             if (name == "CB-AI.kv_cache" || name == "CB-Generation.kv_cache") { RequireArgs(name, args, 4); return IntegerValue(AsInteger(args[0]) * AsInteger(args[1]) * AsInteger(args[2]) * AsInteger(args[3])); }
             if (name == "CB-Generation.mix") { RequireArgs(name, args, 2); return IntegerValue(GenerationMix(AsInteger(args[0]), AsInteger(args[1]))); }
             // The mixed value is reduced modulo the span, giving min up to but not including max;
-            // the span is cast to BigInteger because max-min can overflow int.
-            if (name == "CB-Generation.range") { RequireArgs(name, args, 3); int min = BoundedInt(args[1], "CB-Generation.range min", int.MinValue, int.MaxValue), max = BoundedInt(args[2], "CB-Generation.range max", int.MinValue, int.MaxValue); if (max <= min) throw new CbVmRuntimeException("CB-Generation.range max must be greater than min."); return IntegerValue(min + (int)(GenerationMix(AsInteger(args[0]), BigInteger.One) % (BigInteger)(max - min))); }
+            // the span is worked out as a BigInteger because max-min can overflow int.
+            if (name == "CB-Generation.range") { RequireArgs(name, args, 3); int min = BoundedInt(args[1], "CB-Generation.range min", int.MinValue, int.MaxValue), max = BoundedInt(args[2], "CB-Generation.range max", int.MinValue, int.MaxValue); if (max <= min) throw new CbVmRuntimeException("CB-Generation.range max must be greater than min."); return IntegerValue(min + GenerationMix(AsInteger(args[0]), BigInteger.One) % ((BigInteger)max - min)); }
             // The mix is reduced modulo the count, so any seed picks a valid element; an empty
             // array is rejected before the modulo could divide by zero.
             if (name == "CB-Generation.pick") { RequireArgs(name, args, 2); List<CbValue> values = RequireArray(args[0]); if (values.Count == 0) throw new CbVmRuntimeException("CB-Generation.pick requires a non-empty array."); return values[(int)(GenerationMix(AsInteger(args[1]), BigInteger.One) % values.Count)]; }

@@ -468,13 +468,14 @@ internal static partial class RalnoTorVmRuntime {
             return string.Join(",", parts.ToArray());
         }
 
-        private ulong ParallelKernel(long iterations, ulong seed) {
+        private ulong ParallelKernel(long iterations, ulong startSeed) {
             int lanes = profile.EffectiveThreadCount;
             ulong[] partial = new ulong[lanes];
             Parallel.For(0, lanes, new ParallelOptions { MaxDegreeOfParallelism = lanes }, delegate(int lane) {
                 ulong checksum = 0;
-                // Lanes stride through the iteration space, so each i is visited once. Seed is
-                // captured and shared by all lanes without a lock.
+                // Lanes stride through the iteration space, so each i is visited once. Each lane
+                // mixes its own copy of the seed, so the lanes share no state.
+                ulong seed = startSeed;
                 for (long i = lane; i < iterations; i += lanes) {
                     seed ^= unchecked((ulong)i) + 0x9E3779B97F4A7C15UL;
                     seed ^= seed >> 30;

@@ -125,7 +125,7 @@ public class RuntimeTests
             "file.appendText(\"" + dir + "/f.txt\", \"c\")",
             "println(file.readText(\"" + dir + "/f.txt\") + \" \" + CB-AssetLoader.size_bytes(\"" + dir + "/f.txt\") + \" \" + CB-AssetLoader.kind(\"m.obj\") + \" \" + CB-AssetLoader.mime(\"a.woff2\"))",
             "println(CB-Physics.integrate(0, 1, 2, 3) + \" \" + CB-Physics.overlap_rect(0, 0, 2, 2, 1, 1, 2, 2) + \" \" + CB-Physics.distance(0, 0, 3, 4))",
-            "println(CB-Generation.pick([\"x\", \"y\", \"z\"], 4) + \" \" + CB-Generation.range(9, 10, 20))",
+            "println(CB-Generation.pick([\"x\", \"y\", \"z\"], 4) + \" \" + CB-Generation.range(9, 10, 20) + \" \" + CB-Generation.range(9, -2147483648, 2147483647))",
             "println(CB-Parsing.word_count(\"  one two  three \") + \" \" + CB-Parsing.normalize(\"  A  B \") + \" \" + CB-Understanding.score(\"aaa\", \"aa\"))",
             "println(CB-Bit.set(0, 4) + \" \" + CB-Bit.mask(8) + \" \" + CB-Data.byte4(1, 2, 3, 4) + \" \" + math.pow(2, 100))",
             "println(CB-Runtime.runtime_mode() + \" \" + CB-Runtime.resource_mode() + \" \" + CB-Runtime.loop_limit() + \" \" + CB-GPU.budget_mb())");
@@ -133,7 +133,7 @@ public class RuntimeTests
             "kept fallback",
             "abc 3 model font/woff2",
             "15 true 5",
-            "z 13",
+            "z 13 1469057790",
             "3 a b 1",
             "16 255 16909060 1267650600228229401496703205376",
             "embedded-generic-plan guarded 10000000000 8192", ""), Cli.Execute(source));

@@ -65,6 +65,9 @@ public class ServicesTests
         Assert.Equal(lines[0], lines[1]);
         Assert.Equal(lines[0], lines[2]);
         Assert.NotEqual("0", lines[0]);
+        var threads = new CbVmExecutionProfile { ThreadCount = 4 };
+        var parallel = "println(CB-Math.kernel_parallel(2000000, 7))";
+        Assert.Equal(Cli.Execute(parallel, "", threads), Cli.Execute(parallel, "", threads));
     }
 
     [Fact]
@@ -81,8 +84,9 @@ public class ServicesTests
             "var hits = CB-GenerationOptimized.cache_hits()\n" +
             "println(CB-GenerationOptimized.query(" + data + ", \"blue\", 5))\n" +
             "println(CB-GenerationOptimized.cache_hits() > hits)\n" +
+            "println(CB-GenerationOptimized.pick(" + data + ", \"blue\", 1))\n" +
             "println(CB-GPU.score_tags([CB-GenerationOptimized.tag_mask(\"red\"), 0], CB-GenerationOptimized.tag_mask(\"red\")))\n";
-        Assert.Equal("[gamma @TAG:red,blue,fast, alpha @TAG:red,fast]\nralnotor-native-index\n[gamma @TAG:red,blue,fast, alpha @TAG:red,fast]\n[gamma @TAG:red,blue,fast, alpha @TAG:red,fast]\n[beta @TAG:blue, gamma @TAG:red,blue,fast]\ntrue\n[1, 0]\n", Cli.Execute(source));
+        Assert.Equal("[gamma @TAG:red,blue,fast, alpha @TAG:red,fast]\nralnotor-native-index\n[gamma @TAG:red,blue,fast, alpha @TAG:red,fast]\n[gamma @TAG:red,blue,fast, alpha @TAG:red,fast]\n[beta @TAG:blue, gamma @TAG:red,blue,fast]\ntrue\ngamma @TAG:red,blue,fast\n[1, 0]\n", Cli.Execute(source));
     }
 
     [Fact]
