@@ -866,9 +866,9 @@ internal static class RalnoTorVmCompiler
             if (MatchIdentifier("try")) return ParseTryCatch();
             if (MatchIdentifier("save")) return ParseSave();
             if (IsDeclarationStart()) return ParseVariableDeclarationStatement();
+            CbNode statement = Node(CbNodeKind.ExpressionStatement);
             CbNode expression = ParseExpression();
             ExpectStatementTerminator();
-            CbNode statement = Node(CbNodeKind.ExpressionStatement);
             statement.Children.Add(expression);
             return statement;
         }

@@ -60,7 +60,7 @@ public class CompilerTests
     public void LibrarySourceWithStatementsIsRefused()
     {
         var error = Assert.Throws<CbVmCompileException>(() => RalnoTorVmCompiler.CompileLibraryPackage("println(1)\nfn f() { return 1 }\n", null, null));
-        Assert.Contains("library declarations and functions only", error.Message);
+        Assert.Equal("Line 1: Compiled .cbl libraries may contain library declarations and functions only. Move executable statements into an app fn main().", error.Message);
     }
 
     [Fact]
