@@ -15,7 +15,7 @@ internal static class CbGpuBridge {
 
     internal static uint[] ScoreTags(ulong[] masks, ulong queryMask, ulong budgetBytes) {
         uint[] scores = new uint[masks.Length];
-        for (int i = 0; i < masks.Length; i++) scores[i] = CbNativeIndexBridge.PopCount(masks[i] & queryMask);
+        for (int i = 0; i < masks.Length; i++) scores[i] = CbTaggedIndex.PopCount(masks[i] & queryMask);
         return scores;
     }
 

@@ -245,21 +245,29 @@ internal sealed class CbTaggedIndex : IDisposable {
             stream.Position = HeaderBytes;
             for (int index = 0; index < count; index++) {
                 reader.ReadInt64(); reader.ReadInt32(); reader.ReadInt32();
-                uint popCount = PopCount(reader.ReadUInt64() & queryMask);
-                if (popCount == 0) continue;
-                int position = 0;
-                while (position < scores.Count && scores[position] >= popCount) position++;
-                // A record whose slot would fall past the limit is skipped without inserting; once
-                // the list is one over the limit the last entry is dropped.
-                if (position >= limit) continue;
-                indexes.Insert(position, index); scores.Insert(position, popCount);
-                if (indexes.Count > limit) { indexes.RemoveAt(indexes.Count - 1); scores.RemoveAt(scores.Count - 1); }
+                AddRanked(indexes, scores, index, PopCount(reader.ReadUInt64() & queryMask), limit);
             }
         }
         return indexes;
     }
 
-    private static uint PopCount(ulong value)
+    /// <summary>
+    /// Keeps the best records first by shared tag bits; among equal counts the earlier record stays
+    /// first, and a record sharing no bit is left out.
+    /// </summary>
+    internal static void AddRanked(List<int> indexes, List<uint> scores, int index, uint popCount, int limit)
+    {
+        if (popCount == 0) return;
+        int position = 0;
+        while (position < scores.Count && scores[position] >= popCount) position++;
+        // A record whose slot would fall past the limit is skipped without inserting; once
+        // the list is one over the limit the last entry is dropped.
+        if (position >= limit) return;
+        indexes.Insert(position, index); scores.Insert(position, popCount);
+        if (indexes.Count > limit) { indexes.RemoveAt(indexes.Count - 1); scores.RemoveAt(scores.Count - 1); }
+    }
+
+    internal static uint PopCount(ulong value)
     {
         uint count = 0;
         while (value != 0) { value &= value - 1; count++; }

@@ -36,28 +36,13 @@ internal static class CbNativeIndexBridge {
     }
 
     /// <summary>
-    /// Best shared-bit count first; among equal counts the earlier record comes first, and records
-    /// sharing no bit are left out.
+    /// Ranks the masks with the rule of CbTaggedIndex.CpuTopIndexes.
     /// </summary>
     internal static List<int> Rank(ulong[] masks, ulong queryMask, int limit) {
         List<int> indexes = new List<int>();
         List<uint> scores = new List<uint>();
-        for (int index = 0; index < masks.Length; index++) {
-            uint score = PopCount(masks[index] & queryMask);
-            if (score == 0) continue;
-            int position = 0;
-            while (position < scores.Count && scores[position] >= score) position++;
-            if (position >= limit) continue;
-            indexes.Insert(position, index); scores.Insert(position, score);
-            if (indexes.Count > limit) { indexes.RemoveAt(indexes.Count - 1); scores.RemoveAt(scores.Count - 1); }
-        }
+        for (int index = 0; index < masks.Length; index++) CbTaggedIndex.AddRanked(indexes, scores, index, CbTaggedIndex.PopCount(masks[index] & queryMask), limit);
         return indexes;
-    }
-
-    internal static uint PopCount(ulong value) {
-        uint count = 0;
-        for (; value != 0; value &= value - 1) count++;
-        return count;
     }
 
     /// <summary>
