@@ -39,7 +39,8 @@ internal static class CbpDoctor
 			// Compiler line numbers of 0 or below are reported as line 1 so the report always
 			// names a real line. The "Line N:" prefix is stripped because the line is shown
 			// separately.
-			diagnostics.Add(new CbpDiagnostic(compileError.Line > 0 ? compileError.Line : 1, true, StripLinePrefix(compileError.Message), "This is the real RalnoTor compiler diagnostic. Fix this line, then run Checker again.", SourceLine(source, compileError.Line)));
+			int line = compileError.Line > 0 ? compileError.Line : 1;
+			diagnostics.Add(new CbpDiagnostic(line, true, StripLinePrefix(compileError.Message), "This is the real RalnoTor compiler diagnostic. Fix this line, then run Checker again.", SourceLine(source, line)));
 		}
 		catch (Exception ex)
 		{

@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 
 internal static class RalnoTorCompileOutput {
     internal static void WriteTarget(string target, string outputPath, byte[] package) {
@@ -124,10 +126,10 @@ internal static class RalnoTorCompileOutput {
             }
         }
         if (sourceDir == null) throw new DirectoryNotFoundException("RalnoTor native Runtime bundle was not found.");
-        string outputDirectory = Path.GetDirectoryName(outputPath);
+        string outputDirectory = Path.GetDirectoryName(Path.GetFullPath(outputPath));
         string stem = Path.GetFileNameWithoutExtension(outputPath);
         // Each library goes to two places: a "<stem>.runtime\bin\x64" folder and directly beside
-        // the output.
+        // the output, unless the output itself has that library's name.
         string targetDir = Path.Combine(outputDirectory, stem + ".runtime", "bin", "x64");
         Directory.CreateDirectory(targetDir);
         Directory.CreateDirectory(outputDirectory);
@@ -138,10 +140,11 @@ internal static class RalnoTorCompileOutput {
             string bundled = Path.Combine(targetDir, name);
             string sideloaded = Path.Combine(outputDirectory, name);
             PrepareOutputFile(bundled);
-            PrepareOutputFile(sideloaded);
             File.Copy(source, bundled, true);
-            File.Copy(source, sideloaded, true);
             ProtectOutputFile(bundled);
+            if (string.Equals(sideloaded, Path.GetFullPath(outputPath), StringComparison.OrdinalIgnoreCase)) continue;
+            PrepareOutputFile(sideloaded);
+            File.Copy(source, sideloaded, true);
             ProtectOutputFile(sideloaded);
         }
         CopyRuntimeAssets(outputPath, outputDirectory);
@@ -203,11 +206,12 @@ internal static class RalnoTorCompileOutput {
         psi.CreateNoWindow=true;
         psi.RedirectStandardOutput=true;
         psi.RedirectStandardError=true;
-        // Both streams are read to the end before WaitForExit. If the code waited first, the tool
-        // could block on a full output pipe.
+        // Stderr is read in the background while stdout is read to the end, and both before
+        // WaitForExit, so the tool never blocks on a full output pipe.
         using(Process p=Process.Start(psi)) {
+            Task<string> stderrTask=p.StandardError.ReadToEndAsync();
             string stdout=p.StandardOutput.ReadToEnd();
-            string stderr=p.StandardError.ReadToEnd();
+            string stderr=stderrTask.Result;
             p.WaitForExit();
             // A failure reports stderr, or stdout when stderr is blank, since the tool may print
             // its errors on either stream.
@@ -221,8 +225,9 @@ internal static class RalnoTorCompileOutput {
         string name=SafeInstallerName(stem)+" App";
         StringBuilder components=new StringBuilder();
         StringBuilder refs=new StringBuilder();
-        // Every file under the output directory, subfolders included, becomes a component. That
-        // covers leftovers from earlier builds unless ShouldPackageFile drops them.
+        // Every file under the output directory, subfolders included, becomes a component in the
+        // same subfolder of the install folder. That covers leftovers from earlier builds unless
+        // ShouldPackageFile drops them.
         string[] files=Directory.GetFiles(directory, "*", SearchOption.AllDirectories);
         // i counts only the files that are kept, so the Cmp/File ids stay consecutive and unique
         // even when files are skipped.
@@ -232,16 +237,22 @@ internal static class RalnoTorCompileOutput {
             if(!ShouldPackageFile(directory, file)) continue;
             string id="Cmp"+i.ToString(CultureInfo.InvariantCulture);
             string fileId="File"+i.ToString(CultureInfo.InvariantCulture);
-            components.Append("        <Component Id=\"").Append(id).Append("\" Guid=\"*\">\r\n");
+            string subdirectory=Path.GetDirectoryName(file.Substring(directory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            components.Append("        <Component Id=\"").Append(id).Append("\" Guid=\"*\"");
+            if(!string.IsNullOrEmpty(subdirectory)) components.Append(" Subdirectory=\"").Append(Xml(subdirectory.Replace('/', '\\'))).Append("\"");
+            components.Append(">\r\n");
             components.Append("          <File Id=\"").Append(fileId).Append("\" Source=\"").Append(Xml(file)).Append("\" KeyPath=\"yes\" />\r\n");
             components.Append("        </Component>\r\n");
             refs.Append("      <ComponentRef Id=\"").Append(id).Append("\" />\r\n");
             i++;
         }
-        // A new UpgradeCode is generated on every build, so each MSI gets a different value.
+        // The UpgradeCode is worked out from the installer name, so every build of one app gets the
+        // same value and a new MSI recognises the one installed before it.
+        string upgradeCode;
+        using(MD5 md5=MD5.Create()) upgradeCode=new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(name))).ToString().ToUpperInvariant();
         return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n"
             +"<Wix xmlns=\"http://wixtoolset.org/schemas/v4/wxs\">\r\n"
-            +"  <Package Name=\""+Xml(name)+"\" Manufacturer=\"RalnoTor\" Version=\"0.11.0\" Scope=\"perUser\" UpgradeCode=\"{"+Guid.NewGuid().ToString().ToUpperInvariant()+"}\">\r\n"
+            +"  <Package Name=\""+Xml(name)+"\" Manufacturer=\"RalnoTor\" Version=\"0.11.0\" Scope=\"perUser\" UpgradeCode=\"{"+upgradeCode+"}\">\r\n"
             +"    <MediaTemplate EmbedCab=\"yes\" />\r\n"
             +"    <StandardDirectory Id=\"LocalAppDataFolder\">\r\n"
             +"      <Directory Id=\"InstallFolder\" Name=\""+Xml(name)+"\">\r\n"

@@ -804,6 +804,7 @@ internal static class RalnoTorVmCompiler
                     else if (next == 'r') builder.Append('\r');
                     else if (next == 't') builder.Append('\t');
                     else builder.Append(next);
+                    if (next == '\n') line++;
                     continue;
                 }
                 if (c == '\n') line++;

@@ -679,7 +679,8 @@ internal static partial class RalnoTorVmRuntime {
             // The interval is longer under the FPS profile.
             if (!force && --memoryCheckCountdown > 0) return;
             memoryCheckCountdown = profile.Fps ? 4096 : 256;
-            long privateBytes = Process.GetCurrentProcess().PrivateMemorySize64;
+            long privateBytes;
+            using (Process current = Process.GetCurrentProcess()) privateBytes = current.PrivateMemorySize64;
             if (privateBytes <= maxMemoryBytes) return;
             throw new CbVmRuntimeException("max_memory stopped " + operation + ": Runtime uses " +
                 ((privateBytes + 1048575L) / 1048576L).ToString(CultureInfo.InvariantCulture) +

@@ -103,6 +103,28 @@ public class CompilerTests
             Assert.Contains("app.exe", archive.Entries.Select(e => e.FullName));
         }
         Assert.Equal("MSI skipped: msi can only be stacked with compile exe.", RalnoTorCompileOutput.TryWriteMsi("app.cba"));
+        // A rebuild keeps the UpgradeCode, so the new installer upgrades the one before it.
+        var wxs = Path.Combine(dir, "out", "app.wxs");
+        var first = File.ReadAllText(wxs);
+        Assert.Contains("MSI: " + msi, Cli.Compile(dir, "exe", "msi", "app.cbp", Path.Combine("out", "app.exe")).Out);
+        Func<string, string> upgradeCode = text => text.Substring(text.IndexOf("UpgradeCode=", StringComparison.Ordinal), 52);
+        Assert.Equal(upgradeCode(first), upgradeCode(File.ReadAllText(wxs)));
+        // A failing tool that writes much error output is reported, not waited on for ever.
+        var wix = Path.Combine(dir, "wix.exe");
+        File.WriteAllText(wix, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' e >&2\nexit 1\n");
+        System.Diagnostics.Process.Start("chmod", "+x \"" + wix + "\"").WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
+        try
+        {
+            var build = System.Threading.Tasks.Task.Run(() => RalnoTorCompileOutput.TryWriteMsi(Path.Combine(dir, "app.exe")));
+            Assert.True(build.Wait(60000), "The build hung on the tool's output.");
+            Assert.Equal("MSI failed: " + new string('e', 200000), build.Result);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 
     [Fact]
