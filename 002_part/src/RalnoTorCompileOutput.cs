@@ -126,7 +126,8 @@ internal static class RalnoTorCompileOutput {
             }
         }
         if (sourceDir == null) throw new DirectoryNotFoundException("RalnoTor native Runtime bundle was not found.");
-        string outputDirectory = Path.GetDirectoryName(Path.GetFullPath(outputPath));
+        string fullOutputPath = Path.GetFullPath(outputPath);
+        string outputDirectory = Path.GetDirectoryName(fullOutputPath);
         string stem = Path.GetFileNameWithoutExtension(outputPath);
         // Each library goes to two places: a "<stem>.runtime\bin\x64" folder and directly beside
         // the output, unless the output itself has that library's name.
@@ -142,7 +143,7 @@ internal static class RalnoTorCompileOutput {
             PrepareOutputFile(bundled);
             File.Copy(source, bundled, true);
             ProtectOutputFile(bundled);
-            if (string.Equals(sideloaded, Path.GetFullPath(outputPath), StringComparison.OrdinalIgnoreCase)) continue;
+            if (string.Equals(sideloaded, fullOutputPath, StringComparison.OrdinalIgnoreCase)) continue;
             PrepareOutputFile(sideloaded);
             File.Copy(source, sideloaded, true);
             ProtectOutputFile(sideloaded);
@@ -237,7 +238,7 @@ internal static class RalnoTorCompileOutput {
             if(!ShouldPackageFile(directory, file)) continue;
             string id="Cmp"+i.ToString(CultureInfo.InvariantCulture);
             string fileId="File"+i.ToString(CultureInfo.InvariantCulture);
-            string subdirectory=Path.GetDirectoryName(file.Substring(directory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            string subdirectory=Path.GetDirectoryName(RelativePath(directory, file));
             components.Append("        <Component Id=\"").Append(id).Append("\" Guid=\"*\"");
             if(!string.IsNullOrEmpty(subdirectory)) components.Append(" Subdirectory=\"").Append(Xml(subdirectory.Replace('/', '\\'))).Append("\"");
             components.Append(">\r\n");
@@ -269,13 +270,17 @@ internal static class RalnoTorCompileOutput {
     private static bool ShouldPackageFile(string rootDirectory, string file) {
         string ext=Path.GetExtension(file);
         if(string.Equals(ext,".zip",StringComparison.OrdinalIgnoreCase)||string.Equals(ext,".msi",StringComparison.OrdinalIgnoreCase)||string.Equals(ext,".wxs",StringComparison.OrdinalIgnoreCase)) return false;
-        // The relative path is found by cutting off the root's length, which assumes the file path
-        // starts with the same root string that GetFiles was given. Any path containing a
-        // ".runtime" folder segment is left out, so only the libraries beside the output are
-        // installed.
-        string rel=file.Substring(rootDirectory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        // Any path containing a ".runtime" folder segment is left out, so only the libraries beside
+        // the output are installed.
+        string rel=RelativePath(rootDirectory, file);
         return rel.IndexOf(".runtime"+Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)<0 &&
                rel.IndexOf(".runtime"+Path.AltDirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)<0;
+    }
+
+    private static string RelativePath(string rootDirectory, string file) {
+        // The relative path is found by cutting off the root's length, which assumes the file path
+        // starts with the same root string that GetFiles was given.
+        return file.Substring(rootDirectory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
     }
 
     private static string FindTool(string name) {
