@@ -441,21 +441,21 @@ internal static class Program
     /// </summary>
     private static int GetRootPayloadOffset(byte[] bytes)
     {
-        var producerCount = ReadUInt64(bytes, 48);
-        var compilerClaimCount = ReadUInt64(bytes, 144);
+        var directoryOffset = ReadUInt64(bytes, 48);
+        var rootEntryIndex = ReadUInt64(bytes, 144);
         // The result is used as an absolute offset into the package, and the root payload fields
-        // sit 16 and 48 bytes past it. checked makes an overflowing count throw instead of
+        // sit 16 and 48 bytes past it. checked makes an overflowing offset throw instead of
         // wrapping. The exception reaches the catch in Run and yields exit code 8.
-        var compilerClaimOffset = checked(producerCount + compilerClaimCount * 128UL);
-        return checked((int)ReadUInt64(bytes, checked((int)compilerClaimOffset) + 16));
+        var rootEntryOffset = checked(directoryOffset + rootEntryIndex * 128UL);
+        return checked((int)ReadUInt64(bytes, checked((int)rootEntryOffset) + 16));
     }
 
     private static int GetRootPayloadLength(byte[] bytes)
     {
-        var producerCount = ReadUInt64(bytes, 48);
-        var compilerClaimCount = ReadUInt64(bytes, 144);
-        var compilerClaimOffset = checked(producerCount + compilerClaimCount * 128UL);
-        return checked((int)ReadUInt64(bytes, checked((int)compilerClaimOffset) + 48));
+        var directoryOffset = ReadUInt64(bytes, 48);
+        var rootEntryIndex = ReadUInt64(bytes, 144);
+        var rootEntryOffset = checked(directoryOffset + rootEntryIndex * 128UL);
+        return checked((int)ReadUInt64(bytes, checked((int)rootEntryOffset) + 48));
     }
 
     private static UInt64 ReadUInt64(byte[] bytes, int offset)
