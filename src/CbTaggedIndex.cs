@@ -96,9 +96,9 @@ internal sealed class CbTaggedIndex : IDisposable {
                 int value;
                 while ((value = source.ReadByte()) >= 0) {
                     line.WriteByte((byte)value);
-                    // Byte 10 is '\n'; the newline stays in the record's bytes, so each entry's
-                    // offset plus length reaches the start of the next line.
-                    if (value != 10) continue;
+                    // The newline stays in the record's bytes, so each entry's offset plus length
+                    // reaches the start of the next line.
+                    if (value != '\n') continue;
                     WriteEntry(writer, offset, line);
                     offset += line.Length;
                     line.SetLength(0);

@@ -59,7 +59,7 @@ internal static class RalnoTorCompileOutput {
             stream.Write(package, 0, package.Length);
             byte[] magic_bytes = Encoding.ASCII.GetBytes(magic);
             stream.Write(magic_bytes, 0, magic_bytes.Length);
-            byte[] length = BitConverter.GetBytes((Int64)package.LongLength);
+            byte[] length = BitConverter.GetBytes(package.LongLength);
             stream.Write(length, 0, length.Length);
         }
         ProtectOutputFile(outputPath);
@@ -172,16 +172,16 @@ internal static class RalnoTorCompileOutput {
         // missing runtime bundle.
         if (string.IsNullOrEmpty(sourceDir)) return;
         string stem = Path.GetFileNameWithoutExtension(outputPath);
-        string bundledDir = Path.Combine(outputDirectory, "assets");
-        string sidecarStaleDir = Path.Combine(outputDirectory, stem + ".runtime", "assets");
-        Directory.CreateDirectory(bundledDir);
-        Directory.CreateDirectory(sidecarStaleDir);
+        string assetsDir = Path.Combine(outputDirectory, "assets");
+        string runtimeAssetsDir = Path.Combine(outputDirectory, stem + ".runtime", "assets");
+        Directory.CreateDirectory(assetsDir);
+        Directory.CreateDirectory(runtimeAssetsDir);
         string[] names = { "RalnoTor.png", "RalnoTor.ico" };
         foreach (string name in names) {
             string source = Path.Combine(sourceDir, name);
             if (!File.Exists(source)) continue;
-            File.Copy(source, Path.Combine(bundledDir, name), true);
-            File.Copy(source, Path.Combine(sidecarStaleDir, name), true);
+            File.Copy(source, Path.Combine(assetsDir, name), true);
+            File.Copy(source, Path.Combine(runtimeAssetsDir, name), true);
         }
     }
 

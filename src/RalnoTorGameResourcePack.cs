@@ -127,7 +127,7 @@ internal static class RalnoTorGameResourcePack
                 byte[] data = File.ReadAllBytes(files[i]);
                 writer.Write(nameBytes.Length);
                 writer.Write(nameBytes);
-                writer.Write((long)data.LongLength);
+                writer.Write(data.LongLength);
                 writer.Write(data);
             }
         }
@@ -148,7 +148,7 @@ internal static class RalnoTorGameResourcePack
             writer.Write(1);
             writer.Write(nameBytes.Length);
             writer.Write(nameBytes);
-            writer.Write((long)data.LongLength);
+            writer.Write(data.LongLength);
             writer.Write(data);
         }
         File.SetAttributes(outputPath, File.GetAttributes(outputPath) | FileAttributes.ReadOnly);

@@ -29,14 +29,14 @@ private sealed partial class CbVm {
     }
     private static CbValue MemoryCleanupValue(CbRuntimeMemoryCleanupResult result) {
         return CbValue.FromArray(new List<CbValue> {
-            IntegerValue((BigInteger)result.Before.WorkingSetBytes),
-            IntegerValue((BigInteger)result.After.WorkingSetBytes),
-            IntegerValue((BigInteger)result.Before.PagedBytes),
-            IntegerValue((BigInteger)result.After.PagedBytes),
-            IntegerValue((BigInteger)result.Before.PrivateBytes),
-            IntegerValue((BigInteger)result.After.PrivateBytes),
-            IntegerValue((BigInteger)result.Before.PageFaultCount),
-            IntegerValue((BigInteger)result.After.PageFaultCount)
+            IntegerValue(result.Before.WorkingSetBytes),
+            IntegerValue(result.After.WorkingSetBytes),
+            IntegerValue(result.Before.PagedBytes),
+            IntegerValue(result.After.PagedBytes),
+            IntegerValue(result.Before.PrivateBytes),
+            IntegerValue(result.After.PrivateBytes),
+            IntegerValue(result.Before.PageFaultCount),
+            IntegerValue(result.After.PageFaultCount)
         });
     }
     private CbValue Evaluate(CbNode node, CbScope scope) {
