@@ -53,10 +53,10 @@ internal static class CbNativeIndexBridge {
         try {
             using (FileStream stream = File.OpenRead(indexPath))
             using (BinaryReader reader = new BinaryReader(stream, Encoding.UTF8)) {
-                if (reader.ReadUInt32() != 0x49474243 || reader.ReadUInt32() != 1) throw new CbVmRuntimeException("Tagged index '" + indexPath + "' is not a version 1 index.");
+                if (reader.ReadUInt32() != CbTaggedIndex.Magic || reader.ReadUInt32() != CbTaggedIndex.Version) throw new CbVmRuntimeException("Tagged index '" + indexPath + "' is not a version 1 index.");
                 reader.ReadInt64();
                 long count = reader.ReadInt64();
-                if (reader.ReadInt32() != 24 || count < 0 || 32 + count * 24 != stream.Length) throw new CbVmRuntimeException("Tagged index length is invalid.");
+                if (reader.ReadInt32() != CbTaggedIndex.EntryBytes || count < 0 || CbTaggedIndex.HeaderBytes + count * CbTaggedIndex.EntryBytes != stream.Length) throw new CbVmRuntimeException("Tagged index length is invalid.");
                 reader.ReadInt32();
                 ulong[] masks = new ulong[count];
                 for (long i = 0; i < count; i++) {

@@ -9,10 +9,10 @@ using System.Text;
 // A line must contain @TAG:<comma-separated tags> before it can be indexed.
 
 internal sealed class CbTaggedIndex : IDisposable {
-    private const uint Magic = 0x49474243;
-    private const uint Version = 1;
-    private const int HeaderBytes = 32;
-    private const int EntryBytes = 24;
+    internal const uint Magic = 0x49474243;
+    internal const uint Version = 1;
+    internal const int HeaderBytes = 32;
+    internal const int EntryBytes = 24;
     private readonly string indexPath;
     private readonly long datasetBytes;
     private readonly int count;
